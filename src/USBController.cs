@@ -49,7 +49,7 @@ namespace WpfOPA
             OPM_CMD_ERASE_RECORD    = 0x3f4,
 
             OPM_CMD_SF_READ         = 0x07d1,
-            OPM_CMD_SF_WRITE        = 0x07d5,
+            OPM_CMD_SF_WRITE        = 0x07d2,
             OPM_CMD_SF_ERASE        = 0x07d3,
             OPM_CMD_SF_ERASE_ALL    = 0x07d4,
             OPM_CMD_SF_READ_SERIAL_NUM = 0x07d5,
@@ -240,7 +240,7 @@ namespace WpfOPA
         }
         public static byte[] MakeCommandSFReadSerialNumber()
         {
-            byte[] cmd_data = (USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SF_WRITE));
+            byte[] cmd_data = (USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SF_READ_SERIAL_NUM));
             return cmd_data;
         }
         public static byte[] MakeCommandSFWriteSerialNumber(byte[] number)

@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using System.Text;
 using WpfOPA;
 using Xunit;
@@ -52,5 +54,34 @@ public class USBCommandTests
         byte[] changed = (byte[])reply.Clone();
         changed[12] ^= 0x01;
         Assert.Equal("crc error.", USBCommand.CheckResponse(changed, changed.Length, ref data));
+    }
+
+    [Fact]
+    public void EachBuilderSendsItsOwnCommandIdAndIdsAreUnique()
+    {
+        var frames = new (USBCommand.Command, byte[])[] {
+            (USBCommand.Command.OPM_CMD_VERSION, USBCommand.MakeCommandVersion()),
+            (USBCommand.Command.OPM_CMD_SET_DATETIME, USBCommand.MakeCommandSetDateTime(0, 0, 0, 1, 1, 0, 2026)),
+            (USBCommand.Command.OPM_CMD_GET_DATETIME, USBCommand.MakeCommandGetDateTime()),
+            (USBCommand.Command.OPM_CMD_ERASE_RECORD, USBCommand.MakeCommandEraseRecord()),
+            (USBCommand.Command.OPM_CMD_SF_READ, USBCommand.MakeCommandSFRead(0, 256)),
+            (USBCommand.Command.OPM_CMD_SF_WRITE, USBCommand.MakeCommandSFWrite(0, new byte[] { 1 })),
+            (USBCommand.Command.OPM_CMD_SF_ERASE, USBCommand.MakeCommandSFErase(0)),
+            (USBCommand.Command.OPM_CMD_SF_ERASE_ALL, USBCommand.MakeCommandSFEraseAll()),
+            (USBCommand.Command.OPM_CMD_SF_READ_SERIAL_NUM, USBCommand.MakeCommandSFReadSerialNumber()),
+            (USBCommand.Command.OPM_CMD_SF_WRITE_SERIAL_NUM, USBCommand.MakeCommandSFWriteSerialNumber(new byte[] { 1 })),
+            (USBCommand.Command.OPM_CMD_SF_READ_LANG, USBCommand.MakeCommandSFReadLang()),
+            (USBCommand.Command.OPM_CMD_SF_WRITE_LANG, USBCommand.MakeCommandSFWriteLang(0)),
+            (USBCommand.Command.OPM_CMD_SF_READ_WASHER_SERIAL_NUM, USBCommand.MakeCommandSFReadWasherSerialNumber(0)),
+            (USBCommand.Command.OPM_CMD_SF_WRITE_WASHER_SERIAL_NUM, USBCommand.MakeCommandSFWriteWasherSerialNumber(0, new byte[] { 1 })),
+            (USBCommand.Command.OPM_CMD_SF_READ_RECORD_NUM, USBCommand.MakeCommandSFReadRecordNum()),
+            (USBCommand.Command.OPM_CMD_SF_READ_RECORD, USBCommand.MakeCommandSFReadRecord(0)),
+        };
+        foreach (var (cmd, frame) in frames)
+        {
+            Assert.Equal((ushort)cmd, USBCommand.GetInt16(frame, 10));
+        }
+        var values = Enum.GetValues<USBCommand.Command>();
+        Assert.Equal(values.Length, values.Distinct().Count());
     }
 }
