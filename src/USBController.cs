@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Text;
 using System.Linq;
 using System.Windows;
@@ -14,7 +15,7 @@ namespace WpfOPA
     class ByteLimitTextBox : TextBox
     {
         public static readonly DependencyProperty MaxByteProperty =
-        DependencyProperty.Register("MaxByte", typeof(int), typeof(ByteLimitTextBox), new PropertyMetadata(null));
+        DependencyProperty.Register("MaxByte", typeof(int), typeof(ByteLimitTextBox), new PropertyMetadata(0));
         public int MaxByte
         {
             get { return (int)GetValue(MaxByteProperty); }
@@ -290,6 +291,53 @@ namespace WpfOPA
             SetInt32(param, 0, index);
             byte[] cmd_data = (USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SF_READ_RECORD, param));
             return cmd_data;
+        }
+    }
+
+    /// <summary>
+    /// Sends USBCommand frames to the device over a stream (the serial port's BaseStream) and
+    /// reads its replies.
+    /// </summary>
+    public class USBController
+    {
+        private readonly Stream stream;
+
+        public USBController(Stream stream)
+        {
+            this.stream = stream;
+        }
+
+        /// <summary>
+        /// Writes the frame, reads the reply's header and length field, then the rest of the reply
+        /// up to that length, and returns the result of USBCommand.CheckResponse.
+        /// </summary>
+        public string Send(byte[] command, ref byte[] data)
+        {
+            stream.Write(command, 0, command.Length);
+            byte[] head = new byte[USBCommand.HEADER_SIZE + USBCommand.LEN_SIZE];
+            Read(head, 0, head.Length);
+            int length = USBCommand.GetInt16(head, USBCommand.HEADER_SIZE);
+            byte[] response = new byte[Math.Max(length, head.Length)];
+            Array.Copy(head, response, head.Length);
+            Read(response, head.Length, response.Length - head.Length);
+            return USBCommand.CheckResponse(response, length, ref data);
+        }
+
+        /// <summary>
+        /// A read may return fewer bytes than asked for, so it is repeated until count bytes are in.
+        /// </summary>
+        private void Read(byte[] buff, int pos, int count)
+        {
+            while (count > 0)
+            {
+                int read = stream.Read(buff, pos, count);
+                if (read == 0)
+                {
+                    throw new EndOfStreamException();
+                }
+                pos += read;
+                count -= read;
+            }
         }
     }
 }
