@@ -31,7 +31,7 @@ namespace WpfOPA
             {
                 // Keeps the longest prefix whose Shift-JIS size fits MaxByte. A double-byte
                 // character that would cross the limit is dropped whole rather than split.
-                string textData = new string(Text.TakeWhile((c, i) => en.GetByteCount(Text.Substring(0, (i) + 1)) <= MaxByte).ToArray());
+                string textData = new string(Text.TakeWhile((c, i) => en.GetByteCount(Text.Substring(0, i + 1)) <= MaxByte).ToArray());
                 Text = textData;
                 // Assigning Text moves the caret, so it is put back at the end.
                 Select(Text.Length, 0);
@@ -93,16 +93,12 @@ namespace WpfOPA
 
         public static UInt16 GetInt16(byte[] buff, int pos)
         {
-            UInt16 ret = 0;
             // Inverse of SetInt16: reads the low byte first.
-            ret = (UInt16)(buff[pos] | (UInt16)buff[pos+1]<<8);
-            return ret;
+            return (UInt16)(buff[pos] | buff[pos+1]<<8);
         }
         private static UInt32 GetInt32(byte[] buff, int pos)
         {
-            UInt32 ret = 0;
-            ret = (UInt32)((UInt32)buff[pos+0] | (UInt32)(((UInt32)buff[pos+1])<<8) | (UInt32)(((UInt32)buff[pos+2])<<16) | (UInt32)(((UInt32)buff[pos+3])<<24));
-            return ret;
+            return (UInt32)(buff[pos+0] | buff[pos+1]<<8 | buff[pos+2]<<16 | buff[pos+3]<<24);
         }
         
         public static byte[] MakeCommand(Command cmd, byte[] arg = null)
@@ -161,8 +157,6 @@ namespace WpfOPA
             {
                 return ("length error.");
             }
-            UInt16 cmd = GetInt16(response, HEADER_SIZE + LEN_SIZE);
-           
             // Same CRC range as MakeCommand: everything except the last two bytes.
             ushort crc = CRC.Calc(response, 0, len - 2, 0, 0);
             if (GetInt16(response, len - 2) != crc)
@@ -180,8 +174,7 @@ namespace WpfOPA
 
         public static byte[] MakeCommandVersion()
         {
-            byte[] cmd_data = (USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_VERSION));
-            return cmd_data;
+            return USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_VERSION);
         }
         public static byte[] MakeCommandSetDateTime(byte sec, byte min, byte hour, byte day, byte month, byte week, ushort year)
         {
@@ -195,18 +188,15 @@ namespace WpfOPA
             param[4] = month;
             param[5] = week;
             SetInt16(param, 6, year);
-            byte[] cmd_data = (USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SET_DATETIME, param));
-            return cmd_data;
+            return USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SET_DATETIME, param);
         }
         public static byte[] MakeCommandGetDateTime()
         {
-            byte[] cmd_data = (USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_GET_DATETIME));
-            return cmd_data;
+            return USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_GET_DATETIME);
         }
         public static byte[] MakeCommandEraseRecord()
         {
-            byte[] cmd_data = (USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_ERASE_RECORD));
-            return cmd_data;
+            return USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_ERASE_RECORD);
         }
         public static byte[] MakeCommandSFRead(uint addr, uint size)
         {
@@ -214,8 +204,7 @@ namespace WpfOPA
             byte[] param = new byte[8];
             SetInt32(param, 0, addr);
             SetInt32(param, 4, size);
-            byte[] cmd_data = (USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SF_READ, param));
-            return cmd_data;
+            return USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SF_READ, param);
         }
         public static byte[] MakeCommandSFWrite(uint addr, byte[] data)
         {
@@ -224,51 +213,43 @@ namespace WpfOPA
             byte[] param = new byte[4 + data.Length];
             SetInt32(param, 0, addr);
             Array.Copy(data, 0, param, 4, data.Length);
-            byte[] cmd_data = (USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SF_WRITE, param));
-            return cmd_data;
+            return USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SF_WRITE, param);
         }
         public static byte[] MakeCommandSFErase(uint addr)
         {
             byte[] param = new byte[4];
             SetInt32(param, 0, addr);
-            byte[] cmd_data = (USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SF_ERASE, param));
-            return cmd_data;
+            return USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SF_ERASE, param);
         }
         public static byte[] MakeCommandSFEraseAll()
         {
-            byte[] cmd_data = (USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SF_ERASE_ALL));
-            return cmd_data;
+            return USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SF_ERASE_ALL);
         }
         public static byte[] MakeCommandSFReadSerialNumber()
         {
-            byte[] cmd_data = (USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SF_READ_SERIAL_NUM));
-            return cmd_data;
+            return USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SF_READ_SERIAL_NUM);
         }
         public static byte[] MakeCommandSFWriteSerialNumber(byte[] number)
         {
             // number is sent as-is as the argument. A null or empty array gives a frame with no
             // arguments.
-            byte[] cmd_data = (USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SF_WRITE_SERIAL_NUM, number));
-            return cmd_data;
+            return USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SF_WRITE_SERIAL_NUM, number);
         }
         public static byte[] MakeCommandSFReadLang()
         {
-            byte[] cmd_data = (USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SF_READ_LANG));
-            return cmd_data;
+            return USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SF_READ_LANG);
         }
         public static byte[] MakeCommandSFWriteLang(byte lang)
         {
             byte[] param = new byte[1];
             param[0] = lang;
-            byte[] cmd_data = (USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SF_WRITE_LANG, param));
-            return cmd_data;
+            return USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SF_WRITE_LANG, param);
         }
         public static byte[] MakeCommandSFReadWasherSerialNumber(uint index)
         {
             byte[] param = new byte[4];
             SetInt32(param, 0, index);
-            byte[] cmd_data = (USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SF_READ_WASHER_SERIAL_NUM, param));
-            return cmd_data;
+            return USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SF_READ_WASHER_SERIAL_NUM, param);
         }
         public static byte[] MakeCommandSFWriteWasherSerialNumber(uint index, byte[] number)
         {
@@ -276,21 +257,18 @@ namespace WpfOPA
             byte[] param = new byte[4 + number.Length];
             SetInt32(param, 0, index);
             Array.Copy(number, 0, param, 4, number.Length);
-            byte[] cmd_data = (USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SF_WRITE_WASHER_SERIAL_NUM, param));
-            return cmd_data;
+            return USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SF_WRITE_WASHER_SERIAL_NUM, param);
         }
 
         public static byte[] MakeCommandSFReadRecordNum()
         {
-            byte[] cmd_data = (USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SF_READ_RECORD_NUM));
-            return cmd_data;
+            return USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SF_READ_RECORD_NUM);
         }
         public static byte[] MakeCommandSFReadRecord(uint index)
         {
             byte[] param = new byte[4];
             SetInt32(param, 0, index);
-            byte[] cmd_data = (USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SF_READ_RECORD, param));
-            return cmd_data;
+            return USBCommand.MakeCommand(USBCommand.Command.OPM_CMD_SF_READ_RECORD, param);
         }
     }
 
