@@ -126,8 +126,8 @@ namespace WpfOPA
             }
             // The CRC covers every byte before it, so it must be computed after the header,
             // length, id and arguments are in place.
-            ushort crc = CRC.Calc(data, 0, data.Length - 2, 0, 0);
-            SetInt16(data, data.Length - 2, crc);
+            ushort crc = CRC.Calc(data, 0, data.Length - CRC_SIZE, 0, 0);
+            SetInt16(data, data.Length - CRC_SIZE, crc);
             
             return data;
         }
@@ -158,8 +158,8 @@ namespace WpfOPA
                 return ("length error.");
             }
             // Same CRC range as MakeCommand: everything except the last two bytes.
-            ushort crc = CRC.Calc(response, 0, len - 2, 0, 0);
-            if (GetInt16(response, len - 2) != crc)
+            ushort crc = CRC.Calc(response, 0, len - CRC_SIZE, 0, 0);
+            if (GetInt16(response, len - CRC_SIZE) != crc)
             {
                 return ("crc error.");
             }
